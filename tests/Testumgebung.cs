@@ -18,7 +18,7 @@ internal static class Testumgebung
 
     public static string Basis => new Uri(LauncherKonfiguration.ManifestUrl).GetLeftPart(UriPartial.Authority) + "/";
 
-    public static string ManifestPfad => Path.Combine(Ordner, "manifest.json");
+    public static string ManifestPfad => Path.Combine(Ordner, Path.GetFileName(LauncherKonfiguration.ManifestUrl));
 
     public static string PaketPfad => Path.Combine(Ordner, "paket.zip");
 
