@@ -60,7 +60,7 @@ internal static class Testumgebung
         var game = new
         {
             version = spielVersion,
-            packageUrl = Basis + "paket.zip",
+            packageUrl = Basis + Path.GetFileName(PaketPfad),
             sha256 = sha256 ?? Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(PaketPfad))),
         };
         File.WriteAllText(ManifestPfad, JsonSerializer.Serialize(new { version = "0.1", game }));
