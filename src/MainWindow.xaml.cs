@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(_settings.GameInstallPath)
             && File.Exists(Path.Combine(AppContext.BaseDirectory, LauncherKonfiguration.SpielDatei)))
         {
-            _settings.GameInstallPath = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            _settings.GameInstallPath = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
         }
 
         InitializeComponent();
@@ -268,8 +268,9 @@ public partial class MainWindow : Window
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        // Stored without a trailing separator, the same form as the path suggested at startup.
-        _settings.GameInstallPath = OrdnerFeld.Text.Trim().TrimEnd(Path.DirectorySeparatorChar);
+        // Stored without a trailing separator (a drive root keeps its own), the same form as the
+        // path suggested at startup.
+        _settings.GameInstallPath = Path.TrimEndingDirectorySeparator(OrdnerFeld.Text.Trim());
         _settings.MinimizeAfterGameStart = MinimierenHaken.IsChecked == true;
         LauncherSettingsStore.Save(_settings);
         EinstellungenFeld.Visibility = Visibility.Collapsed;

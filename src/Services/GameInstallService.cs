@@ -251,8 +251,8 @@ public sealed class GameInstallService
     {
         using var zip = ZipFile.OpenRead(archiv);
         // The trailing separator stops a sibling such as "game2" from passing the prefix test for
-        // "game".
-        var vollerPfad = Path.GetFullPath(ziel) + Path.DirectorySeparatorChar;
+        // "game"; added before GetFullPath, a drive root keeps a single one.
+        var vollerPfad = Path.GetFullPath(ziel + Path.DirectorySeparatorChar);
         foreach (var eintrag in zip.Entries)
         {
             // Gegen Zip-Slip: kein Eintrag darf außerhalb des Ziels landen.
