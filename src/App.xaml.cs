@@ -29,8 +29,8 @@ public partial class App : System.Windows.Application
 
         // With "--bild <path>" the window is never shown: its content is rendered off-screen to a
         // PNG at that path and the app exits.
-        var save = Array.IndexOf(e.Args, "--bild");
-        if (save >= 0 && save + 1 < e.Args.Length
+        var bildIndex = Array.IndexOf(e.Args, "--bild");
+        if (bildIndex >= 0 && bildIndex + 1 < e.Args.Length
             && window.Content is FrameworkElement oberflaeche)
         {
             var size = new Size(window.Width, window.Height);
@@ -53,7 +53,7 @@ public partial class App : System.Windows.Application
             bitmap.Render(exportRoot);
             System.Windows.Media.Imaging.PngBitmapEncoder encoder = new();
             encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
-            using var stream = System.IO.File.Create(e.Args[save + 1]);
+            using var stream = System.IO.File.Create(e.Args[bildIndex + 1]);
             encoder.Save(stream);
             Shutdown();
             return;
