@@ -1,12 +1,14 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Silently.Launcher.Services;
 
 namespace Silently.Launcher;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -48,12 +50,12 @@ public partial class App : System.Windows.Application
             exportRoot.Arrange(new Rect(size));
             exportRoot.UpdateLayout();
 
-            System.Windows.Media.Imaging.RenderTargetBitmap bitmap = new(
+            RenderTargetBitmap bitmap = new(
                 (int)size.Width, (int)size.Height, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(exportRoot);
-            System.Windows.Media.Imaging.PngBitmapEncoder encoder = new();
-            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
-            using var stream = System.IO.File.Create(e.Args[bildIndex + 1]);
+            PngBitmapEncoder encoder = new();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using var stream = File.Create(e.Args[bildIndex + 1]);
             encoder.Save(stream);
             Shutdown();
             return;
