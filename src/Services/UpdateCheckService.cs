@@ -2,7 +2,6 @@ using System.IO;
 using System.Reflection;
 using System.Net.Http;
 using System.Text.Json;
-using Silently.Launcher.Models;
 
 namespace Silently.Launcher.Services;
 
